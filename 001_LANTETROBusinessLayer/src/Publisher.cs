@@ -9,6 +9,19 @@ namespace LANTETRO.BusinessLayer
     private event m_eventHandler m_event;
 
     /// <summary>
+    /// Adds the listener's OnNotification to the event that NotifyListeners raises.
+    /// </summary>
+    public void RegisterListener<T>( T p_listener ) where T : IEventListener
+    {
+      m_event += p_listener.OnNotification;
+    }
+
+    public void UnregisterListener<T>( T p_listener ) where T : IEventListener
+    {
+      m_event -= p_listener.OnNotification;
+    }
+
+    /// <summary>
     /// Raises the event for every registered listener; with none registered it does nothing.
     /// </summary>
     public void NotifyListeners()
@@ -27,10 +40,6 @@ namespace LANTETRO.BusinessLayer
 
     public bool IsDirty { get { return m_isDirty; } set { m_isDirty = value; } }
     public bool Initializing { get { return m_initializing; } set { m_initializing = value; } }
-    /// <summary>
-    /// The setter ignores the value and always stores true, so once marked new an object can never
-    /// be reset to not new.
-    /// </summary>
-    public bool IsNew { get { return m_isNew; } set { m_isNew = true; } }
+    public bool IsNew { get { return m_isNew; } set { m_isNew = value; } }
   }
 }
