@@ -31,8 +31,8 @@ namespace LANTETRO.Tests
         for( int i = 0; i < 200; i++ )
         {
           Thread.Sleep( 50 );
-          Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault( f => f.IsHandleCreated );
-          if( dialog != null )
+          Form dialog = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
+          if( dialog != null && dialog.IsHandleCreated )
           {
             m_answered = dialog.Text;
             dialog.Invoke( new Action( () => dialog.Controls.OfType<Button>().Single( b => b.Text.Replace( "&", "" ) == p_button ).PerformClick() ) );
