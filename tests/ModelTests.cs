@@ -51,10 +51,7 @@ namespace LANTETRO.Tests
     [Fact]
     public void RelationalToObject_matches_names_ignoring_case_and_spaces_and_skips_lists()
     {
-      DataTable table = new DataTable();
-      table.Columns.Add( " ORDERID ", typeof( int ) );
-      table.Columns.Add( "Items", typeof( object ) );
-      table.Columns.Add( "Extra", typeof( string ) );
+      DataTable table = Table( " ORDERID " );
       List<string> items = new List<string>();
       Sample sample = new Sample { Items = items, Note = "kept" };
 
@@ -68,15 +65,20 @@ namespace LANTETRO.Tests
     [Fact]
     public void ObjectToRelational_writes_matching_columns_only()
     {
-      DataTable table = new DataTable();
-      table.Columns.Add( "orderid", typeof( int ) );
-      table.Columns.Add( "Items", typeof( object ) );
-      table.Columns.Add( "Extra", typeof( string ) );
-      DataRow row = table.Rows.Add( 1, DBNull.Value, "kept" );
+      DataRow row = Table( "orderid" ).Rows.Add( 1, DBNull.Value, "kept" );
 
       ORM.ObjectToRelational( new Sample { OrderId = 9, Items = new List<string>(), Note = "no column" }, row );
 
       Assert.Equal( new object[] { 9, DBNull.Value, "kept" }, row.ItemArray );
+    }
+
+    private static DataTable Table( string p_idColumn )
+    {
+      DataTable table = new DataTable();
+      table.Columns.Add( p_idColumn, typeof( int ) );
+      table.Columns.Add( "Items", typeof( object ) );
+      table.Columns.Add( "Extra", typeof( string ) );
+      return table;
     }
   }
 }
