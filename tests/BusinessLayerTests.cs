@@ -2,9 +2,11 @@ namespace LANTETRO.Tests
 {
   using System;
   using System.Collections.Generic;
+  using System.Data.Common;
   using System.Linq;
   using LANTETRO.BusinessLayer;
   using LANTETRO.DataLayer;
+  using LANTETRO.DataLayer.Properties;
   using Xunit;
 
   public class BusinessLayerTests : DatabaseTest
@@ -82,17 +84,27 @@ namespace LANTETRO.Tests
     [Fact]
     public void A_conflict_answered_Yes_writes_this_users_values()
     {
-      CustomerBO mine = m_loader.GetCustomerOrders()[0];
+      List<CustomerBO> loaded = m_loader.GetCustomerOrders();
+      CustomerBO mine = loaded[0];
       CustomerBO theirLoader = new CustomerBO();
       CustomerBO theirs = theirLoader.GetCustomerOrders()[0];
       theirs.CompanyName = "Theirs";
       theirLoader.SaveCustomerOrders( new List<CustomerBO> { theirs }, null, null, null );
 
       mine.CompanyName = "Mine";
+      // Order 10308 is not shipped yet.
+      OrderBO edited = loaded[1].Orders[0];
+      edited.OrderDate = new DateTime( 2000, 1, 2 );
       Answer( "Yes" );
-      Assert.Equal( 1, m_loader.SaveCustomerOrders( new List<CustomerBO> { mine }, null, null, null ) );
+      Assert.Equal( 3, m_loader.SaveCustomerOrders( new List<CustomerBO> { mine }, null,
+        new List<OrderBO> { edited, NewOrder( mine, m_loader.GetLastOrderID() + 1 ) }, null ) );
       Assert.Equal( "DbConcurrency !", m_answered );
-      Assert.Equal( "Mine", new CustomerOrderService().GetCustomerRow( "ALFKI" )[0].CompanyName );
+      CustomerOrderService service = new CustomerOrderService();
+      Assert.Equal( "Mine", service.GetCustomerRow( "ALFKI" )[0].CompanyName );
+      Assert.Equal( "Maria Anders", service.GetCustomerRow( "ALFKI" )[0].ContactName );
+      CustomerOrderTDS.OrdersRow order = service.GetOrderRow( 10308 )[0];
+      Assert.Equal( new object[] { new DateTime( 2000, 1, 2 ), DBNull.Value, 7 }, new[] { order["OrderDate"], order["ShippedDate"], order["EmployeeID"] } );
+      Assert.Equal( 5, service.GetOrders().Count );
     }
 
     [Fact]
@@ -113,6 +125,42 @@ namespace LANTETRO.Tests
       Assert.Equal( new DateTime( 2001, 1, 1 ), mine[0].Orders[0].OrderDate );
       Assert.Equal( "Mine", mine[1].CompanyName );
       Assert.Equal( "Ana Trujillo Emparedados y helados", new CustomerOrderService().GetCustomerRow( "ANATR" )[0].CompanyName );
+
+      // The edit that did not conflict is still there to save.
+      m_loader.SaveCustomerOrders( null, null, null, null );
+      Assert.Equal( "Mine", new CustomerOrderService().GetCustomerRow( "ANATR" )[0].CompanyName );
+    }
+
+    [Fact]
+    public void A_conflict_on_deleted_rows_answered_No_reloads_them()
+    {
+      List<CustomerBO> mine = m_loader.GetCustomerOrders();
+      CustomerOrderService service = new CustomerOrderService();
+      CustomerOrderTDS theirs = service.GetCustomerOrders();
+      theirs.Orders.FindByOrderID( 10308 ).ShipCity = "Theirs";
+      theirs.Customers.FindByCustomerID( "BONAP" ).City = "Theirs";
+      service.SaveWithTransaction( theirs, false );
+
+      Answer( "No" );
+      Assert.Equal( 0, m_loader.SaveCustomerOrders( null, null, null, new List<OrderBO> { mine[1].Orders[0] } ) );
+      Answer( "No" );
+      Assert.Equal( 0, m_loader.SaveCustomerOrders( null, new List<CustomerBO> { mine[2] }, null, null ) );
+      Assert.Equal( "DbConcurrency !", m_answered );
+      Assert.Equal( "Theirs", service.GetCustomerRow( "BONAP" )[0].City );
+    }
+
+    [Fact]
+    public void A_save_that_fails_keeps_its_changes_to_save_again()
+    {
+      List<CustomerBO> mine = m_loader.GetCustomerOrders();
+      mine[1].CompanyName = "Mine";
+      object database = Settings.Default["NorthwindConnectionString"];
+      Settings.Default["NorthwindConnectionString"] = "Data Source=127.0.0.1,1;Connect Timeout=2";
+      Assert.ThrowsAny<DbException>( () => m_loader.SaveCustomerOrders( new List<CustomerBO> { mine[1] }, null, null, null ) );
+
+      Settings.Default["NorthwindConnectionString"] = database;
+      Assert.Equal( 1, m_loader.SaveCustomerOrders( null, null, null, null ) );
+      Assert.Equal( "Mine", new CustomerOrderService().GetCustomerRow( "ANATR" )[0].CompanyName );
     }
 
     private static OrderBO NewOrder( CustomerBO p_customer, int p_orderId )

@@ -69,8 +69,9 @@ namespace LANTETRO.Tests
       Assert.Empty( m_service.GetCustomerRow( "NEWCO" ) );
       Assert.Equal( "Theirs", m_service.GetOrderRow( 10308 )[0].ShipCity );
 
-      Assert.Equal( 1, m_service.SaveWithTransaction( mine, true ) );
+      Assert.Equal( 2, m_service.SaveWithTransaction( mine, true ) );
       Assert.Equal( "Mine", m_service.GetOrderRow( 10308 )[0].ShipCity );
+      Assert.Single( m_service.GetCustomerRow( "NEWCO" ) );
     }
 
     private static object[] Column( DataTable p_table, string p_column )

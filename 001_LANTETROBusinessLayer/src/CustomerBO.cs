@@ -215,8 +215,9 @@ namespace LANTETRO.BusinessLayer
           }
           else
           {
-            // Maps the object into a detached row and copies it column by column onto the existing
-            // row, so the row's change state becomes Modified.
+            // Maps the object into a detached row and copies the columns the object set onto the
+            // existing row, so the row's change state becomes Modified and the other columns keep
+            // their values.
             CustomerOrderTDS.CustomersRow changedCustomerRow = m_dataContainer.Customers.NewCustomersRow();
             ORM.ObjectToRelational( customer, changedCustomerRow );
             if( changedCustomerRow != null )
@@ -227,7 +228,8 @@ namespace LANTETRO.BusinessLayer
               {
                 for( int i = 0; i < m_dataContainer.Customers.Columns.Count; i++ )
                 {
-                  currentCustomers[i] = changedCustomerRow[i];
+                  if( !changedCustomerRow.IsNull( i ) )
+                    currentCustomers[i] = changedCustomerRow[i];
                 }
               }
             }
@@ -262,8 +264,8 @@ namespace LANTETRO.BusinessLayer
                 for( int i = 0; i < m_dataContainer.Orders.Columns.Count; i++ )
                 {
                   // Skips read-only columns, such as a database-generated key, which would throw
-                  // if assigned.
-                  if( currentOrders.Table.Columns[i].ReadOnly == false )
+                  // if assigned, and the columns the object does not set.
+                  if( currentOrders.Table.Columns[i].ReadOnly == false && !changedOrderRow.IsNull( i ) )
                   {
                     currentOrders[i] = changedOrderRow[i];
                   }
@@ -279,15 +281,17 @@ namespace LANTETRO.BusinessLayer
 
       if( m_dataContainer.HasChanges() )
       {
-        // Cleared on any failure, so the finally block does not accept changes that were rolled
-        // back.
-        bool acceptChanges = true;
+        // Set only once a save has succeeded, so the finally block does not accept changes that were
+        // rolled back or never written.
+        bool acceptChanges = false;
 
         try
         {
           // The false argument is the first try; a concurrency conflict lands in the catch below,
           // where the user chooses.
-          return dataService.SaveWithTransaction( m_dataContainer, false );
+          int updateCount = dataService.SaveWithTransaction( m_dataContainer, false );
+          acceptChanges = true;
+          return updateCount;
         }
         catch( DBConcurrencyException ex )
         {
@@ -306,7 +310,9 @@ namespace LANTETRO.BusinessLayer
             {
               // Yes retries with true, which the dialog text presents as persisting the changes
               // over the conflict.
-              return dataService.SaveWithTransaction( m_dataContainer, true );
+              int updateCount = dataService.SaveWithTransaction( m_dataContainer, true );
+              acceptChanges = true;
+              return updateCount;
             }
             catch( Exception innerEx )
             {
@@ -335,17 +341,17 @@ namespace LANTETRO.BusinessLayer
                   {
                     // Merging the server row replaces the conflicting values in the local row with
                     // the current ones.
-                    m_dataContainer.Customers.Merge( dataService.GetCustomerRow( row.CustomerID ) );
+                    m_dataContainer.Customers.Merge( dataService.GetCustomerRow( ( string )row[m_dataContainer.Customers.CustomerIDColumn, DataRowVersion.Original] ) );
                   }
 
                   // Sync. the Object with the Relational Data
-                  foreach( CustomerBO customer in p_addedOrModifiedCustomers )
+                  foreach( CustomerBO customer in p_addedOrModifiedCustomers ?? new List<CustomerBO>() )
                   {
                     CustomerOrderTDS.CustomersRow currentCustomer = m_dataContainer.Customers.FindByCustomerID( customer.CustomerId );
                     bool found = false;
                     foreach( CustomerOrderTDS.CustomersRow row in changedCustomerRows )
                     {
-                      if( row.CustomerID == customer.CustomerId )
+                      if( ( string )row[m_dataContainer.Customers.CustomerIDColumn, DataRowVersion.Original] == customer.CustomerId )
                       {
                         found = true;
                         break;
@@ -364,17 +370,17 @@ namespace LANTETRO.BusinessLayer
                   CustomerOrderTDS.OrdersRow[] changedOrderRows = ( CustomerOrderTDS.OrdersRow[] ) m_dataContainer.Orders.GetErrors();
                   foreach( CustomerOrderTDS.OrdersRow row in changedOrderRows )
                   {
-                    m_dataContainer.Orders.Merge( dataService.GetOrderRow( row.OrderID ) );
+                    m_dataContainer.Orders.Merge( dataService.GetOrderRow( ( int )row[m_dataContainer.Orders.OrderIDColumn, DataRowVersion.Original] ) );
                   }
 
                   // Sync. the Object with the Relational Data
-                  foreach( OrderBO order in p_AddedOrModifiedorders )
+                  foreach( OrderBO order in p_AddedOrModifiedorders ?? new List<OrderBO>() )
                   {
                     CustomerOrderTDS.OrdersRow currentOrder = m_dataContainer.Orders.FindByOrderID( order.OrderId );
                     bool found = false;
                     foreach( CustomerOrderTDS.OrdersRow row in changedOrderRows )
                     {
-                      if( row.OrderID == order.OrderId )
+                      if( ( int )row[m_dataContainer.Orders.OrderIDColumn, DataRowVersion.Original] == order.OrderId )
                       {
                         found = true;
                         break;
@@ -398,7 +404,7 @@ namespace LANTETRO.BusinessLayer
         }
         finally
         {
-          // Runs after a successful return as well, so the saved rows are marked unchanged.
+          // Accepts only after a successful save, so the saved rows are marked unchanged.
           if( acceptChanges ) m_dataContainer.AcceptChanges();
         }
       }

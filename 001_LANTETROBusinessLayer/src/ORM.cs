@@ -63,16 +63,16 @@ namespace LANTETRO.BusinessLayer
           {
             try
             {
-              // The column indexer throws when no such column exists; the inner catch treats that
-              // as an unmapped property.
+              // The column indexer gives null when no such column exists, so reading its name throws;
+              // the inner catch treats that as an unmapped property.
               if( currentDescriptor.Name.Trim().ToLower() == p_dataRow.Table.Columns[currentDescriptor.Name].ColumnName.Trim().ToLower() )
               {
-                // Writes the property value into the row; a value the column rejects is also
-                // swallowed.
+                // Writes the property value into the row; a value the column rejects throws to the
+                // caller.
                 p_dataRow[currentDescriptor.Name] = currentDescriptor.GetValue( p_obj );
               }
             }
-            catch
+            catch( NullReferenceException )
             {
               // swallow it, Property doesn't map to the DataRow
             }

@@ -95,21 +95,24 @@ namespace LANTETRO.DataLayer
 					}
 					else
 					{
+						// Deletions and new rows are written as in the first mode; only edits are written
+						// by key.
+						nUpdateCount += OrdersAdapter.Update(p_updateContainer.Orders.Select("", "", System.Data.DataViewRowState.Deleted));
+						nUpdateCount += CustomersAdapter.Update(p_updateContainer.Customers.Select("", "", System.Data.DataViewRowState.Deleted));
+						nUpdateCount += CustomersAdapter.Update(p_updateContainer.Customers.Select("", "", System.Data.DataViewRowState.Added));
+						nUpdateCount += OrdersAdapter.Update(p_updateContainer.Orders.Select("", "", System.Data.DataViewRowState.Added));
 						CustomerOrderTDS.CustomersRow[] dirtyCustomers
 							 = (CustomerOrderTDS.CustomersRow[])p_updateContainer.Customers.Select("", "", System.Data.DataViewRowState.ModifiedCurrent);
 						if (dirtyCustomers != null)
 						{
 							foreach (CustomerOrderTDS.CustomersRow row in dirtyCustomers)
 							{
-								// In concurrency mode a null is sent as a default value: zero for
-								// numbers and the current time for dates, so unset fields are
-								// written with these values rather than left empty.
-								if (row.IsRegionIDNull()) row.RegionID = 0;
+								// A null column is written as NULL.
 								// The key is passed twice, once as the new value and once as the
 								// key that selects the row to update, so the update matches on the
 								// key alone.
 								nUpdateCount += CustomersAdapter.UpdateCustomerAfterDbConcurrency(row.CustomerID, row.CompanyName, row.ContactName, row.ContactTitle,
-									row.Address, row.City, row.Region, row.PostalCode, row.Country, row.Phone, row.Fax, row.RegionID, row.CustomerID);
+									row.Address, row.City, row.Region, row.PostalCode, row.Country, row.Phone, row.Fax, row["RegionID"] as int?, row.CustomerID);
 							}
 						}
 						CustomerOrderTDS.OrdersRow[] dirtyOrders
@@ -118,14 +121,9 @@ namespace LANTETRO.DataLayer
 						{
 							foreach (CustomerOrderTDS.OrdersRow row in dirtyOrders)
 							{
-								if (row.IsEmployeeIDNull()) row.EmployeeID = 0;
-								if (row.IsFreightNull()) row.Freight = 0;
-								if (row.IsOrderDateNull()) row.OrderDate = System.DateTime.Now;
-								if (row.IsRequiredDateNull()) row.RequiredDate = System.DateTime.Now;
-								if (row.IsShippedDateNull()) row.ShippedDate = System.DateTime.Now;
-								if (row.IsShipViaNull()) row.ShipVia = 0;
-								nUpdateCount += OrdersAdapter.UpdateOrderAfterDbConcurrency(row.CustomerID, row.EmployeeID, row.OrderDate, row.RequiredDate, row.ShippedDate, row.ShipVia,
-									row.Freight, row.ShipName, row.ShipAddress, row.ShipCity, row.ShipRegion, row.ShipPostalCode, row.ShipCountry, row.OrderID, row.OrderID);
+								nUpdateCount += OrdersAdapter.UpdateOrderAfterDbConcurrency(row.CustomerID, row["EmployeeID"] as int?, row["OrderDate"] as System.DateTime?,
+									row["RequiredDate"] as System.DateTime?, row["ShippedDate"] as System.DateTime?, row["ShipVia"] as int?,
+									row["Freight"] as decimal?, row.ShipName, row.ShipAddress, row.ShipCity, row.ShipRegion, row.ShipPostalCode, row.ShipCountry, row.OrderID, row.OrderID);
 							}
 						}
 					}

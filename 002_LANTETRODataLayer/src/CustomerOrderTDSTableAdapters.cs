@@ -76,7 +76,21 @@ namespace LANTETRO.DataLayer.CustomerOrderTDSTableAdapters
 
 		public int Update(DataRow[] p_rows)
 		{
-			return m_adapter.Update(p_rows);
+			// The adapter accepts the rows it inserts; they are set back to Added, with the values read back, so
+			// that only the caller accepts them once the transaction commits.
+			DataRow[] added = p_rows.Where(r => r.RowState == DataRowState.Added).ToArray();
+			try
+			{
+				return m_adapter.Update(p_rows);
+			}
+			finally
+			{
+				foreach (DataRow row in added)
+				{
+					row.AcceptChanges();
+					row.SetAdded();
+				}
+			}
 		}
 
 		protected TTable GetDataByKey(object p_key)
@@ -146,7 +160,7 @@ namespace LANTETRO.DataLayer.CustomerOrderTDSTableAdapters
 
 		public int UpdateCustomerAfterDbConcurrency(string p_customerID, string p_companyName, string p_contactName, string p_contactTitle,
 			string p_address, string p_city, string p_region, string p_postalCode, string p_country, string p_phone, string p_fax,
-			int p_regionID, string p_originalCustomerID)
+			int? p_regionID, string p_originalCustomerID)
 		{
 			return UpdateByKey(p_originalCustomerID, p_customerID, p_companyName, p_contactName, p_contactTitle, p_address, p_city,
 				p_region, p_postalCode, p_country, p_phone, p_fax, p_regionID);
@@ -167,8 +181,8 @@ namespace LANTETRO.DataLayer.CustomerOrderTDSTableAdapters
 		/// <summary>
 		/// p_orderID is not written: OrderID is the database's identity.
 		/// </summary>
-		public int UpdateOrderAfterDbConcurrency(string p_customerID, int p_employeeID, System.DateTime p_orderDate, System.DateTime p_requiredDate,
-			System.DateTime p_shippedDate, int p_shipVia, decimal p_freight, string p_shipName, string p_shipAddress, string p_shipCity,
+		public int UpdateOrderAfterDbConcurrency(string p_customerID, int? p_employeeID, System.DateTime? p_orderDate, System.DateTime? p_requiredDate,
+			System.DateTime? p_shippedDate, int? p_shipVia, decimal? p_freight, string p_shipName, string p_shipAddress, string p_shipCity,
 			string p_shipRegion, string p_shipPostalCode, string p_shipCountry, int p_orderID, int p_originalOrderID)
 		{
 			return UpdateByKey(p_originalOrderID, p_customerID, p_employeeID, p_orderDate, p_requiredDate, p_shippedDate, p_shipVia,
