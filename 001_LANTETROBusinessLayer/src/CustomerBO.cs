@@ -319,7 +319,6 @@ namespace LANTETRO.BusinessLayer
               // On any failure after the retry, the container's changes are discarded and the
               // exception is rethrown.
               m_dataContainer.RejectChanges();
-              acceptChanges = false;
               throw innerEx;
             }
           }
@@ -397,7 +396,6 @@ namespace LANTETRO.BusinessLayer
             catch( Exception innerEx )
             {
               m_dataContainer.RejectChanges();
-              acceptChanges = false;
               throw innerEx;
             }
           }
