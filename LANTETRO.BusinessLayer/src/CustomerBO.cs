@@ -74,11 +74,11 @@ namespace LANTETRO.BusinessLayer
         currentCustomerID = p_changedOrders[i].Customer.CustomerId;
 
         // returns how many rows in the list belong to the current CustomerID
-        int numberOfRowsFounded = 0;
+        int numberOfRowsFound = 0;
         foreach( OrderBO curOrder in p_changedOrders )
         {
           if( curOrder.Customer.CustomerId == currentCustomerID )
-            numberOfRowsFounded++;
+            numberOfRowsFound++;
         }
 
         BindingSource dataManager = new BindingSource( m_dataContainer, m_dataContainer.Orders.TableName );
@@ -89,7 +89,7 @@ namespace LANTETRO.BusinessLayer
 
         // New rows sort last by ascending OrderID, so the matching rows are the last ones: 7 rows
         // with 3 changed orders starts j at 4.
-        int j = dataManager.Count - numberOfRowsFounded;
+        int j = dataManager.Count - numberOfRowsFound;
         // Walks the run of this customer's orders, pairing each with the next row in ID order.
         while( p_changedOrders[i].Customer.CustomerId == currentCustomerID )
         {
@@ -161,11 +161,11 @@ namespace LANTETRO.BusinessLayer
     /// </summary>
     /// <param name="p_addedOrModifiedCustomers">All Customer which are new or modified</param>
     /// <param name="p_deletedCustomers">All Customer which are deleted</param>
-    /// <param name="p_AddedOrModifiedorders">All Orders which are new or modified</param>
+    /// <param name="p_addedOrModifiedOrders">All Orders which are new or modified</param>
     /// <param name="p_deletedOrders">All Orders which are deleted</param>
     /// <returns></returns>
     public int SaveCustomerOrders( List<CustomerBO> p_addedOrModifiedCustomers, List<CustomerBO> p_deletedCustomers,
-        List<OrderBO> p_AddedOrModifiedorders, List<OrderBO> p_deletedOrders )
+        List<OrderBO> p_addedOrModifiedOrders, List<OrderBO> p_deletedOrders )
     {
       // Applies deletions first, then additions and edits, to the shared container, and saves only
       // if it then has changes.
@@ -222,14 +222,14 @@ namespace LANTETRO.BusinessLayer
             ORM.ObjectToRelational( customer, changedCustomerRow );
             if( changedCustomerRow != null )
             {
-              CustomerOrderTDS.CustomersRow currentCustomers =
+              CustomerOrderTDS.CustomersRow currentCustomer =
                   m_dataContainer.Customers.FindByCustomerID( changedCustomerRow.CustomerID );
-              if( currentCustomers != null )
+              if( currentCustomer != null )
               {
                 for( int i = 0; i < m_dataContainer.Customers.Columns.Count; i++ )
                 {
                   if( !changedCustomerRow.IsNull( i ) )
-                    currentCustomers[i] = changedCustomerRow[i];
+                    currentCustomer[i] = changedCustomerRow[i];
                 }
               }
             }
@@ -238,9 +238,9 @@ namespace LANTETRO.BusinessLayer
       }
 
       // check modified, added Orders
-      if( p_AddedOrModifiedorders != null )
+      if( p_addedOrModifiedOrders != null )
       {
-        foreach( OrderBO order in p_AddedOrModifiedorders )
+        foreach( OrderBO order in p_addedOrModifiedOrders )
         {
           if( order.IsNew )
           {
@@ -257,20 +257,20 @@ namespace LANTETRO.BusinessLayer
             ORM.ObjectToRelational( order, changedOrderRow );
             if( changedOrderRow != null )
             {
-              CustomerOrderTDS.OrdersRow currentOrders =
+              CustomerOrderTDS.OrdersRow currentOrder =
                       m_dataContainer.Orders.FindByOrderID( changedOrderRow.OrderID );
-              if( currentOrders != null )
+              if( currentOrder != null )
               {
                 for( int i = 0; i < m_dataContainer.Orders.Columns.Count; i++ )
                 {
                   // Skips read-only columns, such as a database-generated key, which would throw
                   // if assigned, and the columns the object does not set.
-                  if( currentOrders.Table.Columns[i].ReadOnly == false && !changedOrderRow.IsNull( i ) )
+                  if( currentOrder.Table.Columns[i].ReadOnly == false && !changedOrderRow.IsNull( i ) )
                   {
-                    currentOrders[i] = changedOrderRow[i];
+                    currentOrder[i] = changedOrderRow[i];
                   }
                 }
-                currentOrders.CustomerID = order.Customer.CustomerId;
+                currentOrder.CustomerID = order.Customer.CustomerId;
               }
             }
           }
@@ -373,7 +373,7 @@ namespace LANTETRO.BusinessLayer
                   }
 
                   // Sync. the Object with the Relational Data
-                  foreach( OrderBO order in p_AddedOrModifiedorders ?? new List<OrderBO>() )
+                  foreach( OrderBO order in p_addedOrModifiedOrders ?? new List<OrderBO>() )
                   {
                     CustomerOrderTDS.OrdersRow currentOrder = m_dataContainer.Orders.FindByOrderID( order.OrderId );
                     bool found = false;

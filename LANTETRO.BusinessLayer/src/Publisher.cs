@@ -5,8 +5,8 @@ namespace LANTETRO.BusinessLayer
   /// </summary>
   public abstract partial class Publisher : IEventPublisher
   {
-    delegate void m_eventHandler( IEventPublisher p_publisher );
-    private event m_eventHandler m_event;
+    delegate void NotificationHandler( IEventPublisher p_publisher );
+    private event NotificationHandler m_event;
 
     /// <summary>
     /// Adds the listener's OnNotification to the event that NotifyListeners raises.
