@@ -179,9 +179,8 @@ namespace LANTETRO.BusinessLayer
         foreach( CustomerBO customer in p_deletedCustomers )
         {
           // find the current customer
-          CustomerOrderTDS.CustomersRow customerRowToDelete = m_dataContainer.Customers.NewCustomersRow();
           // Looks the row up by key; a customer that is not in the container is skipped.
-          customerRowToDelete = m_dataContainer.Customers.FindByCustomerID( customer.CustomerId );
+          CustomerOrderTDS.CustomersRow customerRowToDelete = m_dataContainer.Customers.FindByCustomerID( customer.CustomerId );
 
           if( customerRowToDelete != null )
             customerRowToDelete.Delete();
@@ -194,8 +193,7 @@ namespace LANTETRO.BusinessLayer
         foreach( OrderBO order in p_deletedOrders )
         {
           // find the current order
-          CustomerOrderTDS.OrdersRow orderRowToDelete = m_dataContainer.Orders.NewOrdersRow();
-          orderRowToDelete = m_dataContainer.Orders.FindByOrderID( order.OrderId );
+          CustomerOrderTDS.OrdersRow orderRowToDelete = m_dataContainer.Orders.FindByOrderID( order.OrderId );
 
           if( orderRowToDelete != null )
             orderRowToDelete.Delete();
